@@ -1,0 +1,311 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Xml;
+using System.Xml;
+using System.Xml.Linq;
+using NLog;
+using ScanOVAL.Additions;
+using ScanOVAL.Model.Enums;
+using ScanOVAL.ViewModel;
+
+namespace ScanOVAL.Model
+{
+    public class OvalDefinitionsParser
+    {
+        public static List<string> GetProducts(List<InventoryItem> inventoryItems, List<string> defIds, CPEDelBehavior cpeBehavior)
+        {
+            var refs = inventoryItems
+                .Where(p => defIds.Contains(p.Id))
+                .SelectMany(p => p.References)
+                .ToList();
+
+            switch (cpeBehavior)
+            {
+                case CPEDelBehavior.CPEA:
+                    refs = refs.Where(p => !p.Id.StartsWith("cpe:/a")).ToList();
+                    break;
+                case CPEDelBehavior.CPEO:
+                    refs = refs.Where(p => !p.Id.StartsWith("cpe:/o")).ToList();
+                    break;
+                case CPEDelBehavior.CPEAO:
+                    refs = refs.Where(p => !p.Id.StartsWith("cpe:/a") && !p.Id.StartsWith("cpe:/o")).ToList();
+                    break;
+            }
+
+            return refs
+                .Select(p => p.Id)
+                .ToList();
+        }
+
+        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+        private readonly string[] _publicKeys;
+
+        public OvalDefinitionsParser(string[] publicKeys)
+        {
+            _publicKeys = publicKeys;
+        }
+
+        public bool TryParse(string ovalFilePath, out IEnumerable<AuditItem> results, out string failMessage)
+        {
+            results = new List<AuditItem>();
+
+            List<XElement> dd;
+            XDocument doc;
+            XmlDocument xml;
+
+            try
+            {
+                var sign = TryLoadWithCheck(ovalFilePath, _publicKeys, out xml);
+                if (sign is null)
+                {
+                    Logger.Warn(Resources.Resource.Logger_NoDigitalSignature, ovalFilePath);
+                    failMessage = Resources.Resource.NoDigitalSignature;
+                    return false;
+                }
+                if (sign == false)
+                {
+                    Logger.Warn(Resources.Resource.Logger_InvalidSignature, ovalFilePath);
+                    failMessage = Resources.Resource.InvalidSignature;
+                    return false;
+                }
+                using var read = new XmlNodeReader(xml);
+                doc = XDocument.Load(read);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, Resources.Resource.Logger_XmlParseError, ovalFilePath);
+                failMessage = Resources.Resource.XmlParseError;
+                return false;
+            }
+
+            dd = doc.Root?.Element(Settings.XmlnsOvalDef + "definitions")?.Elements(Settings.XmlnsOvalDef + "definition")
+                .Where(p => p.Attribute("class") is not null)
+                .ToList();
+
+            if (dd is null || !dd.Any())
+            {
+                Logger.Error(Resources.Resource.Logger_NoDefinitionsInFile, ovalFilePath);
+                failMessage = Resources.Resource.NoDefinitionsInFile;
+                return false;
+            }
+
+            if (dd.Any(x => x.Element(Settings.XmlnsOvalDef + "metadata") is { } metaElmt && metaElmt.Elements(Settings.XmlnsOvalDef + "affected")
+                .Any(affectedElmt =>
+                {
+                    var a = affectedElmt.Attribute("family");
+                    return a != null && !string.Equals(a.Value, "windows", StringComparison.InvariantCultureIgnoreCase);
+                })))
+            {
+                Logger.Warn(Resources.Resource.Logger_OnlyWindowsDefsAllowed, ovalFilePath);
+                failMessage = Resources.Resource.OnlyWindowsDefsAllowed;
+                return false;
+            }
+
+            var invEls = dd
+                .Where(p => p.Attribute("class") is { } a && a.Value.Equals("inventory", StringComparison.InvariantCultureIgnoreCase))
+                .ToList();
+
+            var invItems = invEls
+                .Select(GetInvDef)
+                .Where(p => p != null)
+                .ToList();
+
+            var defEls = dd
+                .Where(p => p.Attribute("class") is { } a && a.Value.Equals("vulnerability", StringComparison.InvariantCultureIgnoreCase))
+                .ToList();
+
+            results = defEls
+                .Select(p => GetAudiItemFromXElement(p, invItems))
+                .Where(p => p != null)
+                .ToList();
+
+            if (!results.Any())
+            {
+                Logger.Warn(Resources.Resource.Logger_NoVulnsInFile, ovalFilePath);
+                failMessage = Resources.Resource.NoVulnsInFile;
+                return false;
+            }
+
+            failMessage = string.Empty;
+            return true;
+        }
+
+        private static bool? TryLoadWithCheck(string xmlPath, string[] publicKeys, out XmlDocument xml)
+        {
+            xml = new XmlDocument
+            {
+                PreserveWhitespace = true,
+                XmlResolver = null
+            };
+
+            xml.Load(xmlPath);
+            foreach (var key in publicKeys)
+            {
+                var res = CheckSignature(xml, key);
+
+                if (res is null)
+                    return null;
+
+                if (res == true)
+                    return true;
+            }
+            return false;
+        }
+
+        public static bool? CheckSignature(XmlDocument xmlDoc, string publicKey)
+        {
+            var xmlForKey = new XmlDocument();
+            xmlForKey.LoadXml(publicKey);
+
+            var key = RSA.Create();
+            key.FromXmlString(xmlForKey.InnerXml);
+
+            var signedXml = new SignedXml(xmlDoc);
+            var signatureNodes = xmlDoc.GetElementsByTagName("Signature");
+            if (signatureNodes.Count <= 0)
+                return null;
+
+            signedXml.LoadXml((XmlElement) signatureNodes[0]);
+            return signedXml.CheckSignature(key);
+        }
+
+        private static Tuple<List<AuditReference>, List<AuditReference>> GetBduRefs(List<AuditReference> refs)
+        {
+            var bdu = new List<AuditReference>();
+            var other = new List<AuditReference>();
+
+            if (refs.Any())
+            {
+                bdu = refs.Where(q => q.Source.ToUpperInvariant() == "FSTEC").ToList();
+                foreach (var reference in refs)
+                {
+                    if (!bdu.Contains(reference))
+                        other.Add(reference);
+                }
+            }
+
+            return new Tuple<List<AuditReference>, List<AuditReference>>(bdu, other);
+        }
+
+        private static InventoryItem GetInvDef(XElement element)
+        {
+            var invItem = new InventoryItem();
+
+            if (element.Attribute("id") is { } id)
+            {
+                invItem.Id = id.Value;
+            }
+            else
+            {
+                Logger.Warn($"Required attribute {"id"} is missing. Raw: {element}");
+                return null;
+            }
+
+            if (element.Attribute("version") is { } version)
+                invItem.Version = int.Parse(version.Value);
+
+            if (element.Element(Settings.XmlnsOvalDef + "metadata") is not { } metaElmt)
+            {
+                Logger.Warn($"Required element {"metadata"} is missing into \"{invItem.Id}\".");
+                return null;
+            }
+
+            var refEls = metaElmt.Elements(Settings.XmlnsOvalDef + "reference");
+            invItem.References = refEls
+                .Select(p => new InventoryItemReference
+                {
+                    Id = p.Attribute("ref_id")?.Value,
+                    Source = p.Attribute("source")?.Value
+                })
+                .ToList();
+
+            return invItem;
+        }
+
+        private static AuditItem GetAudiItemFromXElement(XElement element, List<InventoryItem> inventoryItems)
+        {
+            var auditItem = new AuditItem();
+
+            if (element.Attribute("id") is { } id)
+            {
+                auditItem.Id = id.Value;
+            }
+            else
+            {
+                Logger.Warn($"Required attribute {"id"} is missing. Raw: {element}");
+                return null;
+            }
+
+            if (element.Attribute("version") is { } version)
+            {
+                auditItem.Version = int.Parse(version.Value);
+            }
+
+            if (element.Element(Settings.XmlnsOvalDef + "metadata") is not { } metaElmt)
+            {
+                Logger.Warn($"Required element {"metadata"} is missing into \"{auditItem.Id}\".");
+                return null;
+            }
+
+            var rawReferences = metaElmt.Elements(Settings.XmlnsOvalDef + "reference").ToList();
+            var refs = rawReferences.Select(p => new AuditReference
+            {
+                Source = p.Attribute("source")?.Value,
+                RefId = p.Attribute("ref_id")?.Value,
+                Reference = p.Attribute("ref_url")?.Value
+            }).ToList();
+
+            var tmp = GetBduRefs(refs);
+
+            auditItem.BduIds = tmp.Item1;
+            auditItem.References = tmp.Item2;
+
+            if (metaElmt.Element(Settings.XmlnsOvalDef + "title") is { } titleElmt)
+                auditItem.Title = titleElmt.Value;
+
+            auditItem.SeverityLevel = SeverityLevel.NotAvailable;
+            if (metaElmt.Element(Settings.XmlnsOvalDef + "bdu") is { } bduElmt)
+            {
+                if (bduElmt.Element(Settings.XmlnsOvalDef + "severity") is { } sevElmt)
+                    auditItem.SeverityLevel = sevElmt.Value.SeverityLevelFromString();
+
+                if (bduElmt.Element(Settings.XmlnsOvalDef + "remediation") is { } remElmt)
+                    auditItem.Remediation = remElmt.Value;
+
+                var cvssvlEls = bduElmt.Elements(Settings.XmlnsOvalDef + "cvssv20");
+                auditItem.CvssvList = cvssvlEls.Select(p => p.Value).ToList();
+            }
+
+            if (metaElmt.Element(Settings.XmlnsOvalDef + "description") is { } description)
+                auditItem.Description = description.Value;
+
+            if (metaElmt.Element(Settings.XmlnsOvalDef + "ovaldb") is { } ovaldb &&
+                ovaldb.Attribute("cpeb") is { } cpeBehavior)
+            {
+                auditItem.CPEBehavior = (CPEDelBehavior)int.Parse(cpeBehavior.Value);
+            }
+            else
+            {
+                auditItem.CPEBehavior = CPEDelBehavior.NONE;
+            }
+
+            if (element.Element(Settings.XmlnsOvalDef + "criteria") is { } criteriaElmt)
+            {
+                var defElements = criteriaElmt
+                    .Descendants(Settings.XmlnsOvalDef + "extend_definition")
+                    .Where(p => p.Attribute("definition_ref") != null)
+                    .Select(p => p.Attribute("definition_ref")?.Value)
+                    .ToList();
+
+                auditItem.InventoryItems = inventoryItems?.Where(p =>
+                        defElements.Exists(x => x.Equals(p.Id, StringComparison.InvariantCultureIgnoreCase)))
+                        .ToList()
+                    ?? new List<InventoryItem>();
+            }
+
+            return auditItem;
+        }
+    }
+}

@@ -1,0 +1,432 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using NLog;
+using ScanOVAL.Additions;
+using ScanOVAL.Resources;
+
+namespace ScanOVAL.Model
+{
+    /// <summary>
+    /// Maps each vulnerability definition that evaluated true to the definitions it extends and to
+    /// readable descriptions of the collected system items that produced the result.
+    /// </summary>
+    public sealed class OvalResultInterpreter
+    {
+        /// <summary>
+        /// Result for one definition: ids of extend_definition references and the distinct item
+        /// descriptions.
+        /// </summary>
+        public class InterpreterPair
+        {
+            /// <summary>
+            /// Both sequences start empty so callers asking about an unknown definition get empty
+            /// lists rather than null.
+            /// </summary>
+            public InterpreterPair()
+            {
+                ExtendDefinitions = new List<string>();
+                Items = new List<string>();
+            }
+
+            public IEnumerable<string> ExtendDefinitions { get; set; }
+
+            public IEnumerable<string> Items { get; set; }
+        }
+
+        private readonly Dictionary<string, InterpreterPair> _interpretation
+            = new Dictionary<string, InterpreterPair>();
+
+        /// <summary>
+        /// Any failure while walking the results document is logged and swallowed, leaving the map
+        /// empty so every lookup returns empty results instead of throwing.
+        /// </summary>
+        public OvalResultInterpreter(XElement xOvalResults)
+        {
+            try
+            {
+                var collected = CollectDataFromResultsFile(xOvalResults);
+                // Item elements are turned into strings here, once, so later lookups do no XML
+                // work.
+                _interpretation =
+                    collected.ToDictionary(
+                        x => x.Key, x => new InterpreterPair { ExtendDefinitions = x.Value.Item1, Items = GetItemsForId(x.Value.Item2) });
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, Resource.UnableInterpretOVALResults);
+            }
+        }
+
+        /// <summary>
+        /// An unknown definition id yields a new empty pair, never null and never an exception.
+        /// </summary>
+        public InterpreterPair this[string definitionId] 
+        {
+            get
+            {
+                if (!_interpretation.ContainsKey(definitionId))
+                    return new InterpreterPair();
+
+                return _interpretation[definitionId];
+            }
+        }        
+
+        /// <summary>
+        /// Each known item type gets a short readable form when all the fields it uses are present;
+        /// otherwise, and for unknown types, every child element is listed as name=value.
+        /// </summary>
+        private static IEnumerable<string> GetItemsForId(IEnumerable<XElement> xItems)
+        {
+            var items = new List<string>();
+
+            foreach (var xItem in xItems)
+            {
+                // Namespaces are stripped so the Element lookups below can use bare local names.
+                var newXItem = xItem.RemoveNamespace();
+                string singleItem = string.Empty;
+                switch (newXItem.Name.LocalName)
+                {
+                    case "registry_item":
+                        if (newXItem.Element("hive") != null && newXItem.Element("key") != null
+                            && newXItem.Element("name") != null && newXItem.Element("value") != null
+                            && newXItem.Element("type") != null)
+                        {
+                            // Example: hive HKEY_LOCAL_MACHINE, key SOFTWARE\X, name V, value 1
+                            // gives "HKEY_LOCAL_MACHINE\SOFTWARE\X!V:1". The type element must
+                            // exist but is not printed.
+                            singleItem = string.Format("{0}\\{1}!{2}:{3}", newXItem.Element("hive").Value,
+                                        newXItem.Element("key").Value, newXItem.Element("name").Value,
+                                        newXItem.Element("value").Value);
+                        }
+                        else
+                        {
+                            singleItem = XToStringSequence(newXItem);
+                        }
+                        break;
+                    case "file_item":
+                        if (newXItem.Element("filepath") != null && newXItem.Element("version") != null)
+                        {
+                            singleItem = string.Format("{0} ({1})",
+                                newXItem.Element("filepath").Value, newXItem.Element("version").Value);
+                        }
+                        else
+                        {
+                            singleItem = XToStringSequence(newXItem);
+                        }
+                        break;
+                    case "fileeffectiverights_item":
+                    case "fileeffectiverights53_item":
+                        if (newXItem.Element("filepath") != null && newXItem.Element("trustee_sid") != null)
+                        {
+                            singleItem = string.Format("{0}: {1} ({2})", "fileeffectiverights", newXItem.Element("filepath").Value,
+                                        newXItem.Element("trustee_sid").Value);
+                        }
+                        else
+                        {
+                            singleItem = XToStringSequence(newXItem);
+                        }
+                        break;
+                    case "regkeyeffectiverights_item":
+                    case "regkeyeffectiverights53_item":
+                        if (newXItem.Element("hive") != null && newXItem.Element("key") != null)
+                        {
+                            singleItem = string.Format("{0}\\{1}",
+                                newXItem.Element("hive").Value, newXItem.Element("key").Value);
+                        }
+                        else
+                        {
+                            singleItem = XToStringSequence(newXItem);
+                        }
+                        break;
+                    case "textfilecontent_item":
+                        if (newXItem.Element("filepath") != null)
+                        {
+                            singleItem = string.Format("{0}: {1}", "textfilecontent", newXItem.Element("filepath").Value);
+                        }
+                        else
+                        {
+                            singleItem = XToStringSequence(newXItem);
+                        }
+                        break;
+                    case "accesstoken_item":
+                        if (newXItem.Element("security_principle") != null)
+                        {
+                            singleItem = string.Format("{0}: {1}", "accesstoken", newXItem.Element("security_principle").Value);
+                        }
+                        else
+                        {
+                            singleItem = XToStringSequence(newXItem);
+                        }
+                        break;
+                    case "user_item":
+                        singleItem = newXItem.Element("user") != null ? newXItem.Element("user").Value : XToStringSequence(newXItem);
+                        break;
+                    case "service_item":
+                        if (newXItem.Element("display_name") != null && newXItem.Element("current_state") != null)
+                        {
+                            singleItem = string.Format("{0}: {1} ({2})",
+                                    "Service",
+                                newXItem.Element("display_name").Value, newXItem.Element("current_state").Value);
+                        }
+                        else
+                        {
+                            singleItem = XToStringSequence(newXItem);
+                        }
+                        break;
+                    case "family_item":
+                        singleItem = newXItem.Element("family") != null ? string.Format("{0}: {1}", "Family", newXItem.Element("family").Value) : XToStringSequence(newXItem);
+                        break;
+                    case "dpkginfo_item":
+                    case "rpminfo_item":
+                        if (newXItem.Element("name") != null && newXItem.Element("evr") != null)
+                        {
+                            singleItem = string.Format("{0} ({1})", newXItem.Element("name").Value, newXItem.Element("evr").Value);
+                        }
+                        else
+                        {
+                            singleItem = XToStringSequence(newXItem);
+                        }
+                        break;
+                    case "uname_item":
+                        // The label already ends with ": " and the format adds another, so the
+                        // text starts "uname: : ".
+                        singleItem = string.Format("{0}: {1}", "uname: ", XToStringSequence(newXItem));
+                        break;
+                    case "port_item":
+                        if (newXItem.Element("local_address") != null && newXItem.Element("local_port") != null
+                            && newXItem.Element("protocol") != null)
+                        {
+                            singleItem = string.Format("{0}:{1} ({2})", newXItem.Element("local_address").Value,
+                                newXItem.Element("local_port").Value, newXItem.Element("protocol").Value);
+                        }
+                        else
+                        {
+                            singleItem = XToStringSequence(newXItem);
+                        }
+                        break;
+                    default:
+                        singleItem = XToStringSequence(newXItem);
+                        break;
+                }
+                items.Add(singleItem);
+            }
+            // Different items can format to the same text; duplicates are dropped, keeping
+            // first-seen order.
+            return items.Distinct();
+        }
+
+        /// <summary>
+        /// Example: an item with children path=/a and name=b gives "path=/a, name=b"; an item with
+        /// no children gives an empty string.
+        /// </summary>
+        private static string XToStringSequence(XElement xItem)
+        {
+            return string.Join(", ", xItem.Elements().Select(e => string.Format("{0}={1}", e.Name, e.Value)));
+        }
+
+        /// <summary>
+        /// Only definitions of class vulnerability whose result is true are kept; the comparison
+        /// ignores case. A missing class or result attribute, or a missing
+        /// results/system/definitions chain, throws.
+        /// </summary>
+        private Dictionary<string, Tuple<List<string>, HashSet<XElement>>> CollectDataFromResultsFile(XElement xOvalResults)
+        {
+            if (xOvalResults == null)
+                throw new ArgumentNullException("xOvalResults");
+
+            var result = new Dictionary<string, Tuple<List<string>, HashSet<XElement>>>();
+
+            var defsXElements = xOvalResults.Element(Settings.XmlnsResults + "results")
+                                            .Element(Settings.XmlnsResults + "system")
+                                            .Element(Settings.XmlnsResults + "definitions")
+                                            .Elements()
+                                            .Where(d => d.Attribute("class").Value.Equals("vulnerability", StringComparison.InvariantCultureIgnoreCase)
+                                                     && d.Attribute("result").Value.Equals("true", StringComparison.InvariantCultureIgnoreCase))
+                                            .ToList();
+            foreach (var def in defsXElements)
+            {
+                // Always empty here, so GetItems keeps items of every type.
+                string mainItemType = string.Empty;
+                var criteria = def.Element(Settings.XmlnsResults + "criteria");
+                Tuple<List<string>, HashSet<XElement>> itemSets = GetItems(criteria, xOvalResults, mainItemType);
+                var criterions = FindCriterionFromDef(criteria);
+
+                // A definition whose criteria hold only extend_definition references and no
+                // criterion of its own borrows the items of the definitions it extends, one level
+                // deep.
+                if (itemSets.Item1.Count != 0 && itemSets.Item2.Count == 0 && criterions.Count == 0)
+                {
+                    foreach (var extendId in itemSets.Item1)
+                    {
+                        // First throws when an extended id is absent from the results, which sends
+                        // the whole interpretation to the constructor's catch.
+                        var newDef = xOvalResults.Element(Settings.XmlnsResults + "results")
+                                         .Element(Settings.XmlnsResults + "system")
+                                         .Element(Settings.XmlnsResults + "definitions")
+                                         .Elements().First(d => d.Attribute("definition_id").Value.Equals(extendId));
+                        foreach (var itemSet in GetItems(newDef.Element(Settings.XmlnsResults + "criteria"), xOvalResults, mainItemType).Item2)
+                        {
+                            itemSets.Item2.Add(itemSet);
+                        }
+                    }
+                }
+                result.Add(def.Attribute("definition_id").Value, itemSets);
+            }               
+            return result;
+        }
+
+        /// <summary>
+        /// Gathers every criterion element at any depth of nested criteria, ignoring their results.
+        /// </summary>
+        private List<XElement> FindCriterionFromDef(XElement criteria)
+        {
+            var probablyResult = new List<XElement>();
+            foreach (var newCriterion in criteria.Elements(Settings.XmlnsResults + "criterion"))
+            {
+                probablyResult.Add(newCriterion);
+            }
+            foreach (var newCriteria in criteria.Elements(Settings.XmlnsResults + "criteria"))
+            {
+                probablyResult.AddRange(FindCriterionFromDef(newCriteria));
+            }
+            return probablyResult;
+        }
+
+        /// <summary>
+        /// Splits the contributing references: keys containing "def" are treated as extended
+        /// definition ids, the rest as test ids whose tested items are resolved to system_data
+        /// elements.
+        /// </summary>
+        private Tuple<List<string>, HashSet<XElement>> GetItems(XElement criteria, XElement xOvalResults, string mainItemType)
+        {
+            var itemSets = new HashSet<XElement>();
+            var extendIds = new List<string>();
+            foreach (var res in ParseCriteria(criteria))
+            {
+                if (!res.Key.Contains("def"))
+                {
+                    string value = res.Value;
+                    var itemIds = xOvalResults.Element(Settings.XmlnsResults + "results")
+                                                  .Element(Settings.XmlnsResults + "system")
+                                                  .Element(Settings.XmlnsResults + "tests")
+                                                  .Elements().First(t => t.Attribute("test_id").Value == res.Key).Elements(Settings.XmlnsResults + "tested_item")
+                                                        .Where(ti => ti.Attribute("result").Value == value)
+                                                        .Select(ti => ti.Attribute("item_id").Value);
+
+                    foreach (var itemId in itemIds)
+                    {
+                        var item = xOvalResults.Element(Settings.XmlnsResults + "results")
+                                                  .Element(Settings.XmlnsResults + "system")
+                                                  .Element(Settings.OvalSc + "oval_system_characteristics")
+                                                  .Element(Settings.OvalSc + "system_data")
+                                                  .Elements().First(el => el.Attribute("id").Value.Equals(itemId));
+                        // With a type given, only items whose local name is that type plus "_item"
+                        // are kept.
+                        if (!string.IsNullOrEmpty(mainItemType))
+                        {
+                            if (item.Name.LocalName == mainItemType + "_item")
+                                itemSets.Add(item);
+                        }
+                        else
+                        {
+                            itemSets.Add(item);
+                        }
+                    }
+                }
+                else
+                {
+                    extendIds.Add(res.Key);
+                }
+            }
+
+            return new Tuple<List<string>, HashSet<XElement>>(extendIds, itemSets);
+        }
+
+        /// <summary>
+        /// Returns the references that drive this criteria block's outcome: only children whose raw
+        /// result matches the block's effective result (after its own negate) are followed, mapped
+        /// to their own effective result.
+        /// </summary>
+        private Dictionary<string, string> ParseCriteria(XElement criteria)
+        {
+            var retDictionary = new Dictionary<string, string>();
+
+            var negate = criteria.Attribute("negate") != null && criteria.Attribute("negate").Value == "true";
+            var tmp = bool.Parse(criteria.Attribute("result").Value);
+            var logicResult = negate ? !tmp : tmp;
+            // bool.ToString gives "True"/"False"; lowercasing matches the "true"/"false" attribute
+            // text.
+            var criteriaValue = logicResult.ToString().ToLower();
+
+            foreach (var criterion in criteria.Elements(Settings.XmlnsResults + "criterion").Where(el => el.Attribute("result").Value == criteriaValue))
+            {
+                var id = criterion.Attribute("test_ref").Value;
+                var negateCriterion = criterion.Attribute("negate") != null && criterion.Attribute("negate").Value == "true";
+                var currentResult = bool.Parse(criterion.Attribute("result").Value);
+                logicResult = negateCriterion ? !currentResult : currentResult;
+                var value = logicResult.ToString().ToLower();
+                // The first occurrence of an id wins; later duplicates, including ones from nested
+                // blocks, are ignored.
+                if (!retDictionary.ContainsKey(id))
+                {
+                    retDictionary.Add(id, value);
+                }
+            }
+
+            foreach (var definitionExtend in criteria.Elements(Settings.XmlnsResults + "extend_definition").Where(el => el.Attribute("result").Value == criteriaValue))
+            {
+                var id = definitionExtend.Attribute("definition_ref").Value;
+                var negateCriterion = definitionExtend.Attribute("negate") != null && definitionExtend.Attribute("negate").Value == "true";
+                var currentResult = bool.Parse(definitionExtend.Attribute("result").Value);
+                logicResult = negateCriterion ? !currentResult : currentResult;
+                var value = logicResult.ToString().ToLower();
+
+                //Exclude negate extend definitions
+                if (!negateCriterion)
+                {
+                    if (!retDictionary.ContainsKey(id))
+                    {
+                        retDictionary.Add(id, value);
+                    }
+                }
+            }
+
+            // Nested blocks are included only when their raw result matches, and each is then
+            // filtered against its own effective result.
+            foreach (var subCriteria in criteria.Elements(Settings.XmlnsResults + "criteria").Where(el => el.Attribute("result").Value == criteriaValue))
+            {
+                foreach (var item in ParseCriteria(subCriteria))
+                {
+                    if (!retDictionary.ContainsKey(item.Key))
+                        retDictionary.Add(item.Key, item.Value);
+                }
+            }
+
+            return retDictionary;
+        }
+
+        /// <summary>
+        /// Returns a copy, so callers may change it without touching the stored result; empty for
+        /// unknown ids.
+        /// </summary>
+        public List<string> GetInterpretationDetails(string defId)
+        {
+            if (_interpretation.ContainsKey(defId))
+                return _interpretation[defId].Items.ToList();
+
+            return new List<string>();
+        }
+
+        public List<string> GetExtendDefinitions(string defId)
+        {
+            if (_interpretation.ContainsKey(defId))
+                return _interpretation[defId].ExtendDefinitions.ToList();
+
+            return new List<string>();
+        }
+
+        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+    }
+}
