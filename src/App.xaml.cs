@@ -11,6 +11,7 @@ using ScanOVAL.ViewModel;
 using Scap.Bridge;
 using ScanOVAL.Model;
 using ScanOVAL.Properties;
+using Settings = ScanOVAL.Properties.Settings;
 using ScanOVAL.View;
 using System.Collections.Generic;
 

@@ -42,7 +42,7 @@ namespace ScanOVAL.Model
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         private readonly string[] _publicKeys;
 
-        public OvalDefinitionsParser(string[] publicKeys)
+        public OvalDefinitionsParser(params string[] publicKeys)
         {
             _publicKeys = publicKeys;
         }

@@ -944,7 +944,7 @@ namespace ScanOVAL.ViewModel
                 </td>
                 <td class=""desc"">{RowDescr}</td>
             </tr>
-            <tr calss=""{RowEvenClass} {RowHidden}"">
+            <tr class=""{RowEvenClass} {RowHidden}"">
                 <td class=""fileslist prods"" colspan=""2"">{RowProducts}</td>
                 <td class=""desc fileslist"">{RowFilePath}</td>
             </tr>";
