@@ -50,7 +50,7 @@ namespace ScanOVAL.View.Controls.MainWindow
         /// Whether opening definitions is allowed, set by the owner through a binding.
         /// </summary>
         public static readonly DependencyProperty IsOpenOvalEnabledProperty =
-            DependencyProperty.Register("IsOpenOvalEnabled", typeof(bool), typeof(FileOpenControl), new UIPropertyMetadata(false));
+            DependencyProperty.Register("IsOpenOvalEnabled", typeof(bool), typeof(FileOpenControl), new UIPropertyMetadata(null));
 
         public bool IsOpenOvalEnabled
         {

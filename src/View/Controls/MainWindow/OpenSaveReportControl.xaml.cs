@@ -34,7 +34,7 @@ namespace ScanOVAL.View.Controls.MainWindow
         /// </summary>
         public static readonly DependencyProperty IsCreateReportEnabledProperty =
             DependencyProperty.Register("IsCreateReportEnabled", typeof (bool), typeof (OpenSaveReportControl),
-                new UIPropertyMetadata(false));
+                new UIPropertyMetadata(null));
 
         public bool IsCreateReportEnabled
         {
@@ -44,7 +44,7 @@ namespace ScanOVAL.View.Controls.MainWindow
 
         public static readonly DependencyProperty IsOpenReportEnabledProperty =
             DependencyProperty.Register("IsOpenReportEnabled", typeof (bool), typeof (OpenSaveReportControl),
-                new UIPropertyMetadata(false));
+                new UIPropertyMetadata(null));
 
         public bool IsOpenReportEnabled
         {

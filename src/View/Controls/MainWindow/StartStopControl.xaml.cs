@@ -48,7 +48,7 @@ namespace ScanOVAL.View.Controls.MainWindow
         /// </summary>
         public static readonly DependencyProperty IsStartPerformAuditsEnabledProperty =
             DependencyProperty.Register("IsStartPerformAuditsEnabled", typeof(bool), typeof(StartStopControl),
-                new UIPropertyMetadata(false));
+                new UIPropertyMetadata(null));
 
         public bool IsStartPerformAuditsEnabled
         {
@@ -58,7 +58,7 @@ namespace ScanOVAL.View.Controls.MainWindow
 
         public static readonly DependencyProperty IsStopPerformAuditsEnabledProperty =
             DependencyProperty.Register("IsStopPerformAuditsEnabled", typeof(bool), typeof(StartStopControl),
-                new UIPropertyMetadata(false));
+                new UIPropertyMetadata(null));
 
         public bool IsStopPerformAuditsEnabled
         {
