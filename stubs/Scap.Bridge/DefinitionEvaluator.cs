@@ -2,9 +2,9 @@
 // Written from the calls ScanOVAL makes, not from the original. A plain OVAL 5 interpreter that
 // works on this machine:
 // - objects: Windows file_object (filepath, or path and filename) and registry_object (hive, key,
-//   name), independent family_object. Entity values are taken as written: object operations,
-//   var_ref and sets are not supported, and such objects are not collected, like every other
-//   kind of object; their tests are "not evaluated".
+//   name), independent family_object, their values taken as equals. Objects with var_ref, a set,
+//   a filter or another operation are not collected, like every other kind of object; their
+//   tests are "not evaluated", as are tests whose states use var_ref.
 // - tests: check_existence, then each state field against the item field of the same name with
 //   its operation and datatype (version, int, else string), then check.
 // - definitions: criteria operators, negate and extend_definition, with OVAL's result tables.
@@ -220,7 +220,13 @@ namespace Scap.Api
 
         private static bool HasVarRef(XElement element)
         {
-            return element.Descendants().Any(e => e.Attribute("var_ref") != null || e.Name.LocalName == "set");
+            return element.Descendants().Any(e => e.Attribute("var_ref") != null);
+        }
+
+        private static bool IsCollectedAsWritten(XElement obj)
+        {
+            return !HasVarRef(obj) && !obj.Descendants().Any(e =>
+                e.Name.LocalName == "set" || e.Name.LocalName == "filter" || ((string)e.Attribute("operation") ?? "equals") != "equals");
         }
 
         /// <summary>
@@ -228,7 +234,7 @@ namespace Scap.Api
         /// </summary>
         private List<XElement> Collect(XElement obj)
         {
-            if (HasVarRef(obj))
+            if (!IsCollectedAsWritten(obj))
                 return null;
             if (obj.Name == Namespaces.WindowsDefinitions + "file_object")
                 return CollectFile(obj);
