@@ -54,7 +54,7 @@ namespace ScanOVAL.Model
                     var sec = _key.GetAccessControl();
                     var accessRule = new RegistryAccessRule(
                         everyone.ToString(),
-                        RegistryRights.FullControl,
+                        RegistryRights.ReadKey | RegistryRights.WriteKey,
                         InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                         PropagationFlags.None,
                         AccessControlType.Allow);

@@ -159,7 +159,7 @@ namespace ScanOVAL.Model
             var xmlForKey = new XmlDocument();
             xmlForKey.LoadXml(publicKey);
 
-            var key = RSA.Create();
+            using var key = RSA.Create();
             key.FromXmlString(xmlForKey.InnerXml);
 
             var signedXml = new SignedXml(xmlDoc);

@@ -76,14 +76,14 @@ namespace ScanOVAL.Model
                 </tr>";
  
         public const string VulnerabilitiesTbl_Item =
-            @"<tr {RowEvenClass}>
+            @"<tr class=""{RowEvenClass}"">
                 <td class=""bdu"">{RowBduId}</td>
                 <td class=""risk {VulRiskTextColor}"">
                     <div style='background-color: {RowRiskColor}; ' >{RowRisk}</div>
                 </td>
                 <td class=""desc"">{RowDescr}</td>
             </tr>
-            <tr calss=""{RowEvenClass} {RowHidden}"">
+            <tr class=""{RowEvenClass} {RowHidden}"">
                 <td class=""fileslist prods"" colspan=""2"">{RowProducts}</td>
                 <td class=""desc fileslist"">{RowFilePath}</td>
             </tr>";

@@ -464,12 +464,23 @@ namespace ScanOVAL.ViewModel
                         item.IsEvaluated = false;
                     }
 
-                    // The file is read on a background task. This task has no continuation, so any
-                    // failure inside it is not shown.
+                    // The file is read on a background task. A failure is logged and shown on the UI
+                    // context, and the controls are unlocked again.
                     Task.Factory.StartNew(() =>
                     {
                         OpenSavedReportAsync(dlg.FileName);
-                    });
+                    }).ContinueWith(t =>
+                    {
+                        var exception = t.Exception.Flatten().InnerException;
+                        Logger.Error(exception, exception.Message);
+                        var errorWindow = new IssueView { Owner = Application.Current.MainWindow };
+                        if (errorWindow.DataContext is IssueViewModel vm)
+                        {
+                            vm.SetException(exception);
+                            errorWindow.ShowDialog();
+                        }
+                        OpenSavedReportStopped();
+                    }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
 
                     Logger.Info(Resource.Logger_UserOpenSavedReport, dlg.FileName);
                 }
@@ -678,13 +689,13 @@ namespace ScanOVAL.ViewModel
         private bool CreateCsvReport(CreateReportsDto dto)
         {
             var sw = Stopwatch.StartNew();
-            // An empty file is created in advance so that a path that cannot be written is
-            // reported in a dialog, rather than as an exception from the writer below.
-            if (!File.Exists(dto.FileName))
+            // The file is opened for writing in advance, and created empty if it is missing, so
+            // that a path that cannot be written, or a file another program holds, is reported
+            // in a dialog rather than as an exception from the writer below.
             {
                 try
                 {
-                    File.Create(dto.FileName).Close();
+                    File.Open(dto.FileName, FileMode.OpenOrCreate, FileAccess.Write).Close();
                 }
                 catch (Exception e)
                 {
@@ -718,11 +729,11 @@ namespace ScanOVAL.ViewModel
         private bool CreateHtmlReport(CreateReportsDto dto)
         {
             var sw = Stopwatch.StartNew();
-            if (!File.Exists(dto.FileName))
+            // Opened for writing in advance, as for the CSV report.
             {
                 try
                 {
-                    File.Create(dto.FileName).Close();
+                    File.Open(dto.FileName, FileMode.OpenOrCreate, FileAccess.Write).Close();
                 }
                 catch (Exception e)
                 {
@@ -937,7 +948,7 @@ namespace ScanOVAL.ViewModel
 
               
                 string trTbody =
-                    @"<tr {RowEvenClass}>
+                    @"<tr class=""{RowEvenClass}"">
                 <td class=""bdu"">{RowBduId}</td>
                 <td class=""risk {VulRiskTextColor}"">
                     <div style='background-color: {RowRiskColor}; ' >{RowRisk}</div>

@@ -334,8 +334,8 @@ namespace ScanOVAL.ViewModel
                 case Enums.ScanResultGroupType.GroupByRisk:
                     cvs.GroupDescriptions.Clear();
                     cvs.GroupDescriptions.Add(_severityLevelGroupDescription);
-                    // The severity sort is added on every switch to risk and is never removed, so
-                    // repeated switches stack duplicate sort entries and None keeps the sort.
+                    // Only risk grouping sorts by severity; the other modes clear the sort again.
+                    cvs.SortDescriptions.Clear();
                     cvs.SortDescriptions.Add(_severityLevelSortDescription);
                     break;
                 case Enums.ScanResultGroupType.GroupByProduct:
@@ -343,10 +343,12 @@ namespace ScanOVAL.ViewModel
                     // added later are not reflected until product grouping is chosen again.
                     _productsGroupDescription = new ProductsGroupDescription(SourceAuditItems.ToList());
                     cvs.GroupDescriptions.Clear();
+                    cvs.SortDescriptions.Clear();
                     cvs.GroupDescriptions.Add(_productsGroupDescription);
                     break;
                 case Enums.ScanResultGroupType.None:
                     cvs.GroupDescriptions.Clear();
+                    cvs.SortDescriptions.Clear();
                     break;
                 default:
                     return;

@@ -71,7 +71,7 @@ namespace ScanOVAL.View.Controls.ScanResults
             object selectedItem = e.AddedItems[0];
             IList selectedItems = listBox.SelectedItems;
 
-            for (int i = 0; i < selectedItems.Count; i++)
+            for (int i = selectedItems.Count - 1; i >= 0; i--)
             {
                 if (selectedItems[i] != selectedItem)
                 {
