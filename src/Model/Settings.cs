@@ -105,7 +105,7 @@ namespace ScanOVAL.Model
         public static readonly XNamespace OvalSc = (XNamespace)
             "http://oval.mitre.org/XMLSchema/oval-system-characteristics-5";
 
-        public bool IsСheckXSD { get; set; }
+        public bool IsCheckXSD { get; set; }
         public bool IsSaveResultFile { get; set; }
         public bool IsGenerateHtml { get; set; }
         public bool IsSaveFileSystemSpec { get; set; }
@@ -124,7 +124,7 @@ namespace ScanOVAL.Model
         {
             // Defaults apply when the registry value is absent: schema checking is off, while
             // saving results, HTML and system characteristics is on.
-            IsСheckXSD = Helper.Instance.GetBoolValue(RegistryKeyName.CheckXSD, false);
+            IsCheckXSD = Helper.Instance.GetBoolValue(RegistryKeyName.CheckXSD, false);
             IsSaveResultFile = Helper.Instance.GetBoolValue(RegistryKeyName.SaveTempScanResults, true);
             IsGenerateHtml = Helper.Instance.GetBoolValue(RegistryKeyName.SaveTempScanResultsHtml, true);
             IsSaveFileSystemSpec = Helper.Instance.GetBoolValue(RegistryKeyName.SaveTempScanSc, true);
@@ -164,7 +164,7 @@ namespace ScanOVAL.Model
         /// </summary>
         protected bool Equals(Settings other)
         {
-            return IsСheckXSD == other.IsСheckXSD &&
+            return IsCheckXSD == other.IsCheckXSD &&
                    IsSaveResultFile == other.IsSaveResultFile &&
                    IsGenerateHtml == other.IsGenerateHtml &&
                    IsSaveFileSystemSpec == other.IsSaveFileSystemSpec &&
@@ -191,7 +191,7 @@ namespace ScanOVAL.Model
         {
             unchecked
             {
-                var hashCode = IsСheckXSD.GetHashCode();
+                var hashCode = IsCheckXSD.GetHashCode();
                 hashCode = (hashCode*397) ^ IsSaveResultFile.GetHashCode();
                 hashCode = (hashCode*397) ^ IsGenerateHtml.GetHashCode();
                 hashCode = (hashCode*397) ^ IsSaveFileSystemSpec.GetHashCode();
@@ -215,7 +215,7 @@ namespace ScanOVAL.Model
         {
             try
             {
-                Helper.Instance.SaveBoolValue(RegistryKeyName.CheckXSD, IsСheckXSD);
+                Helper.Instance.SaveBoolValue(RegistryKeyName.CheckXSD, IsCheckXSD);
                 Helper.Instance.SaveBoolValue(RegistryKeyName.SaveTempScanResults, IsSaveResultFile);
                 Helper.Instance.SaveBoolValue(RegistryKeyName.SaveTempScanResultsHtml, IsGenerateHtml);
                 Helper.Instance.SaveBoolValue(RegistryKeyName.SaveTempScanSc, IsSaveFileSystemSpec);

@@ -133,11 +133,7 @@ namespace ScanOVAL.Resources
         public static string Logger_ProgramClosed { get { return System.Windows.Application.Current.Resources["Logger_ProgramClosed"].ToString(); } }
         public static string Logger_UserGoToURI { get { return System.Windows.Application.Current.Resources["Logger_UserGoToURI"].ToString(); } }
         public static string Logger_WrongOVALXMLDefFile { get { return System.Windows.Application.Current.Resources["Logger_WrongOVALXMLDefFile"].ToString(); } }
-        /// <summary>
-        /// The name contains a non-Latin character that looks like "c". The key string copies it
-        /// exactly, so retyping either one with a Latin "c" breaks the lookup.
-        /// </summary>
-        public static string Logger_InnerLogiсException { get { return System.Windows.Application.Current.Resources["Logger_InnerLogiсException"].ToString(); } }
+        public static string Logger_InnerLogicException { get { return System.Windows.Application.Current.Resources["Logger_InnerLogicException"].ToString(); } }
         public static string Logger_OpenLogFile { get { return System.Windows.Application.Current.Resources["Logger_OpenLogFile"].ToString(); } }
         public static string Logger_NoDigitalSignature { get { return System.Windows.Application.Current.Resources["Logger_NoDigitalSignature"].ToString(); } }
         public static string Logger_InvalidSignature { get { return System.Windows.Application.Current.Resources["Logger_InvalidSignature"].ToString(); } }

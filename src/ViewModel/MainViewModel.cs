@@ -1064,7 +1064,7 @@ namespace ScanOVAL.ViewModel
             // When XSD checking is on, the scan does not start unless the schema folder holds at
             // least one .xsd file. A folder that cannot be created is logged and then fails this
             // same check.
-            if (_settings.IsСheckXSD)
+            if (_settings.IsCheckXSD)
             {
                 if (!Directory.Exists(_settings.XsdFolderPath))
                 {
@@ -1201,7 +1201,7 @@ namespace ScanOVAL.ViewModel
                     // For example, "defs.xml" gives the prefix "defs" when it is the only file,
                     // and "defs-2" when it is the second of several.
                     var prefix = index < 0 ? Path.GetFileNameWithoutExtension(ovalFile.Path) : $"{Path.GetFileNameWithoutExtension(ovalFile.Path)}-{index}";
-                    de.Load(ovalFile.Path, null, _settings.IsСheckXSD ? ValidationKind.XSD : ValidationKind.None, @"external-variables.xml", @"oval-directives.xml");
+                    de.Load(ovalFile.Path, null, _settings.IsCheckXSD ? ValidationKind.XSD : ValidationKind.None, @"external-variables.xml", @"oval-directives.xml");
                     ResultDictionary dictionary = de.Evaluate();
 
                     OvalSchemaDocument ovalResultsDocument = de.GetOvalResultsDocument(null);

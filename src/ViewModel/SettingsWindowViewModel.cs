@@ -24,7 +24,7 @@ namespace ScanOVAL.ViewModel
         private bool _isSaveResultFile;
         private bool _isGenerateHtml;
         private bool _isSaveFileSystemSpec;
-        private bool _isСheckXsd;
+        private bool _isCheckXsd;
 
 
 
@@ -50,7 +50,7 @@ namespace ScanOVAL.ViewModel
             IsGenerateHtml = settings.IsGenerateHtml;
             IsSaveFileSystemSpec = settings.IsSaveFileSystemSpec;
             IsSaveResultFile = settings.IsSaveResultFile;
-            IsСheckXsd = settings.IsСheckXSD;
+            IsCheckXsd = settings.IsCheckXSD;
             DataFolderPath = settings.DataFolderPath;
             ReportsFolderPath = settings.ReportsFolderPath;
             LogsFolderPath = settings.LogsFolderPath;
@@ -164,14 +164,14 @@ namespace ScanOVAL.ViewModel
             }
         }
 
-        public bool IsСheckXsd
+        public bool IsCheckXsd
         {
-            get { return _isСheckXsd; }
+            get { return _isCheckXsd; }
             set
             {
-                ChangeSaveState(a => a.IsСheckXSD, value);
+                ChangeSaveState(a => a.IsCheckXSD, value);
 
-                SetProperty(ref _isСheckXsd, value, () => IsСheckXsd);
+                SetProperty(ref _isCheckXsd, value, () => IsCheckXsd);
             }
         }
 
@@ -200,7 +200,7 @@ namespace ScanOVAL.ViewModel
             _settings.IsGenerateHtml = IsGenerateHtml;
             _settings.IsSaveFileSystemSpec = IsSaveFileSystemSpec;
             _settings.IsSaveResultFile = IsSaveResultFile;
-            _settings.IsСheckXSD = IsСheckXsd;
+            _settings.IsCheckXSD = IsCheckXsd;
             _settings.DataFolderPath = DataFolderPath;
             _settings.LogsFolderPath = LogsFolderPath;
             _settings.ReportsFolderPath = ReportsFolderPath;
@@ -215,7 +215,7 @@ namespace ScanOVAL.ViewModel
             _clonnedSettings = _settings.Clone();
 
 #pragma warning disable 618
-            Logger.Info(Resource.Logger_UserSaveNewSettings, IsGenerateHtml, IsSaveFileSystemSpec, IsSaveResultFile, IsСheckXsd);
+            Logger.Info(Resource.Logger_UserSaveNewSettings, IsGenerateHtml, IsSaveFileSystemSpec, IsSaveResultFile, IsCheckXsd);
 #pragma warning restore 618
             // The window parameter may be null, in which case the settings are saved but nothing
             // is closed.
