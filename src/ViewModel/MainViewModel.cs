@@ -816,12 +816,7 @@ namespace ScanOVAL.ViewModel
                     dto.AllAudits.Count(p => p.SeverityLevel == severity && p.ScanResult != null && p.ScanResult == ResultEnumeration.True);
                 var ttlCount = dto.AllAudits.Count(p => p.SeverityLevel == severity);
 
-                string trStatInner =
-                    @"<tr {RowStatTrClass}>
-                    <td {RowRiskTdClass}><div style='background-color: {RowRiskColor};'>{RowRisk}<div></td>
-                    <td>{FoundedCount}</td>
-                    <td>{TtlCount}</td>
-                </tr>";
+                string trStatInner = ReportCommonFields.StatTablItem;
 
                 trStatInner = trStatInner.Replace("{RowRiskColor}", severity.GetColorForSeverity().HexConverter());
                 trStatInner = trStatInner.Replace("{RowRisk}", severity.SeverityLevelConvertToString());
@@ -833,12 +828,7 @@ namespace ScanOVAL.ViewModel
                 trStatsInner.Append(trStatInner);
             }
 
-            var trTotal =
-                @"<tr {RowStatTrClass}>
-                    <td {RowRiskTdClass}><div style='background-color: {RowRiskColor};'>{RowRisk}<div></td>
-                    <td>{FoundedCount}</td>
-                    <td>{TtlCount}</td>
-                </tr>";
+            var trTotal = ReportCommonFields.StatTablItem;
 
             // The total row has no color, and its title is left as a placeholder for the
             // common-field loop to fill.
@@ -865,36 +855,7 @@ namespace ScanOVAL.ViewModel
             var targetAudits = dto.TargetAudits.OrderByDescending(p => p.SeverityLevel).ToList();
             foreach (var audit in targetAudits)
             {
-                string vulLiInner =
-                    @"<tr>
-                    <td class="" font8pt vulnerab key {VulRiskTextColor}"" style='background-color: {VulRiskColor};'>{Report_ProfileVulnerability}</td>
-                    <td class="" font8pt valueMargin"">{Report_Risk}: {Report_Risk_Value}</td>
-                </tr>
-                <tr>
-                    <td class=""font10pt title key"">{BduId}</td>
-                   <td class=""font10pt bold value valueMargin"">{VulTitle}</td>
-                </tr>
-                <tr>
-                    <td class=""title key"">{Report_DescrTitle}</td>
-                    <td class=""valueMargin""></td>
-                </tr>
-                <tr>
-                    <td colspan=""2"">{VulDescrText}</td>
-                </tr>
-                <tr>
-                    <td class=""title key"">{Report_RemediationTitle}</td>
-                    <td class=""valueMargin""></td>
-                </tr>
-                <tr>
-                    <td colspan=""2"">{VulRemediation}</td>
-                </tr>
-                <tr>
-                    <td class=""title key"">{ReferencesTitle}</td>
-                    <td class=""valueMargin""></td>
-                </tr>
-                <tr>
-                    <td colspan=""2"" style='padding-bottom: 30px;'>{ReferencesList}</td>
-                </tr>";
+                string vulLiInner = ReportCommonFields.VulnerabilitiesListTbl_Item;
 
                 vulLiInner = vulLiInner.Replace("{Report_Risk_Value}", audit.SeverityLevel.SeverityLevelConvertToString());
 
@@ -916,8 +877,7 @@ namespace ScanOVAL.ViewModel
                 var auditRefBuilder = new StringBuilder();
                 foreach (var @ref in auditReferences)
                 {
-                    var referenceLi =
-                        @"<div class='ref_id'>{Refid} ({RefSource})</div><div class='ref_ref'><a href=""{Ref}"" target=""_blank"">{Ref}</a></div>";
+                    var referenceLi = ReportCommonFields.VulnerabilityReference_Item;
                     referenceLi = referenceLi.Replace("{Refid}", WebUtility.HtmlEncode(@ref.RefId));
                     referenceLi = referenceLi.Replace("{RefSource}", WebUtility.HtmlEncode(@ref.Source));
                     // The link target and the visible text are the same encoded reference.
@@ -947,18 +907,7 @@ namespace ScanOVAL.ViewModel
                 var isEven = (i+1)%2 == 0;
 
               
-                string trTbody =
-                    @"<tr class=""{RowEvenClass}"">
-                <td class=""bdu"">{RowBduId}</td>
-                <td class=""risk {VulRiskTextColor}"">
-                    <div style='background-color: {RowRiskColor}; ' >{RowRisk}</div>
-                </td>
-                <td class=""desc"">{RowDescr}</td>
-            </tr>
-            <tr class=""{RowEvenClass} {RowHidden}"">
-                <td class=""fileslist prods"" colspan=""2"">{RowProducts}</td>
-                <td class=""desc fileslist"">{RowFilePath}</td>
-            </tr>";
+                string trTbody = ReportCommonFields.VulnerabilitiesTbl_Item;
                 
                 trTbody = trTbody.Replace("{RowEvenClass}", isEven ? "even" : "");
                 string bduIds = BuildReferences("{0}", "<br/>", targetAudits[i].BduIds);
