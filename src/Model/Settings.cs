@@ -96,13 +96,13 @@ namespace ScanOVAL.Model
         /// XML namespaces for OVAL definitions, results and system characteristics; elements must
         /// be looked up with these or the queries find nothing.
         /// </summary>
-        public static readonly XNamespace XmlnsOvalDef = (XNamespace)
+        public static readonly XNamespace XmlnsOvalDef =
             "http://oval.mitre.org/XMLSchema/oval-definitions-5";
 
-        public static readonly XNamespace XmlnsResults = (XNamespace) 
+        public static readonly XNamespace XmlnsResults =
             "http://oval.mitre.org/XMLSchema/oval-results-5";
 
-        public static readonly XNamespace OvalSc = (XNamespace)
+        public static readonly XNamespace OvalSc =
             "http://oval.mitre.org/XMLSchema/oval-system-characteristics-5";
 
         public bool IsCheckXSD { get; set; }
