@@ -14,7 +14,7 @@ namespace ScanOVAL.Model
 {
     public class Helper
     {
-        private const string RegistryPath = "SOFTWARE\\LORMENEX-SOFT\\ScanOVAL";
+        private const string RegistryPath = Settings.BASE_KEY_PATH;
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         private static volatile Helper _instance;
         private static readonly object SyncRoot = new Object();
@@ -99,31 +99,31 @@ namespace ScanOVAL.Model
             ? _dataFolderPath
             : _dataFolderPath =
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Settings.PROGRAM_NAME,
-                    "Data");
+                    Settings.DATA_FOLDER_NAME);
 
         public string ReportsFolderPathDefault => !string.IsNullOrEmpty(_reportsFolderPath)
             ? _reportsFolderPath
             : _reportsFolderPath =
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Settings.PROGRAM_NAME,
-                    "Reports");
+                    Settings.REPORTS_FOLDER_NAME);
 
         public string TempFolderPathDefault => !string.IsNullOrEmpty(_tempFolderPath)
             ? _tempFolderPath
             : _tempFolderPath =
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Settings.PROGRAM_NAME,
-                    "Temp");
+                    Settings.TEMP_FOLDER_NAME);
 
         public string XsdFolderPathDefault => !string.IsNullOrEmpty(_xsdFolderPath)
             ? _xsdFolderPath
             : _xsdFolderPath =
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Settings.PROGRAM_NAME,
-                    "Xsd");
+                    Settings.XSD_FOLDER_NAME);
 
         public string LogsFolderPathDefault => !string.IsNullOrEmpty(_logsFolderPath)
             ? _logsFolderPath
             : _logsFolderPath =
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Settings.PROGRAM_NAME,
-                    "Logs");
+                    Settings.LOGS_FOLDER_NAME);
 
         public bool GetBoolValue(RegistryKeyName key, bool defaultValue)
         {

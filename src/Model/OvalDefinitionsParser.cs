@@ -80,8 +80,8 @@ namespace ScanOVAL.Model
                 return false;
             }
 
-            dd = doc.Root?.Element(Settings.XmlnsOvalDef + "definitions")?.Elements(Settings.XmlnsOvalDef + "definition")
-                .Where(p => p.Attribute("class") is not null)
+            dd = doc.Root?.Element(Settings.XmlnsOvalDef + Settings.Definitions)?.Elements(Settings.XmlnsOvalDef + Settings.Definition)
+                .Where(p => p.Attribute(Settings.ClassStr) is not null)
                 .ToList();
 
             if (dd is null || !dd.Any())
@@ -91,11 +91,11 @@ namespace ScanOVAL.Model
                 return false;
             }
 
-            if (dd.Any(x => x.Element(Settings.XmlnsOvalDef + "metadata") is { } metaElmt && metaElmt.Elements(Settings.XmlnsOvalDef + "affected")
+            if (dd.Any(x => x.Element(Settings.XmlnsOvalDef + Settings.Metadata) is { } metaElmt && metaElmt.Elements(Settings.XmlnsOvalDef + Settings.Affected)
                 .Any(affectedElmt =>
                 {
-                    var a = affectedElmt.Attribute("family");
-                    return a != null && !string.Equals(a.Value, "windows", StringComparison.InvariantCultureIgnoreCase);
+                    var a = affectedElmt.Attribute(Settings.AffectedFamily);
+                    return a != null && !string.Equals(a.Value, Settings.WindowsFamily, StringComparison.InvariantCultureIgnoreCase);
                 })))
             {
                 Logger.Warn(Resources.Resource.Logger_OnlyWindowsDefsAllowed, ovalFilePath);
@@ -104,7 +104,7 @@ namespace ScanOVAL.Model
             }
 
             var invEls = dd
-                .Where(p => p.Attribute("class") is { } a && a.Value.Equals("inventory", StringComparison.InvariantCultureIgnoreCase))
+                .Where(p => p.Attribute(Settings.ClassStr) is { } a && a.Value.Equals(Settings.Inventory, StringComparison.InvariantCultureIgnoreCase))
                 .ToList();
 
             var invItems = invEls
@@ -113,7 +113,7 @@ namespace ScanOVAL.Model
                 .ToList();
 
             var defEls = dd
-                .Where(p => p.Attribute("class") is { } a && a.Value.Equals("vulnerability", StringComparison.InvariantCultureIgnoreCase))
+                .Where(p => p.Attribute(Settings.ClassStr) is { } a && a.Value.Equals(Settings.Vulnerability, StringComparison.InvariantCultureIgnoreCase))
                 .ToList();
 
             results = defEls
@@ -178,7 +178,7 @@ namespace ScanOVAL.Model
 
             if (refs.Any())
             {
-                bdu = refs.Where(q => q.Source.ToUpperInvariant() == "FSTEC").ToList();
+                bdu = refs.Where(q => q.Source.ToUpperInvariant() == Settings.FSTEC).ToList();
                 foreach (var reference in refs)
                 {
                     if (!bdu.Contains(reference))
@@ -193,31 +193,31 @@ namespace ScanOVAL.Model
         {
             var invItem = new InventoryItem();
 
-            if (element.Attribute("id") is { } id)
+            if (element.Attribute(Settings.Id) is { } id)
             {
                 invItem.Id = id.Value;
             }
             else
             {
-                Logger.Warn($"Required attribute {"id"} is missing. Raw: {element}");
+                Logger.Warn($"Required attribute {Settings.Id} is missing. Raw: {element}");
                 return null;
             }
 
-            if (element.Attribute("version") is { } version)
+            if (element.Attribute(Settings.Version) is { } version)
                 invItem.Version = int.Parse(version.Value);
 
-            if (element.Element(Settings.XmlnsOvalDef + "metadata") is not { } metaElmt)
+            if (element.Element(Settings.XmlnsOvalDef + Settings.Metadata) is not { } metaElmt)
             {
-                Logger.Warn($"Required element {"metadata"} is missing into \"{invItem.Id}\".");
+                Logger.Warn($"Required element {Settings.Metadata} is missing into \"{invItem.Id}\".");
                 return null;
             }
 
-            var refEls = metaElmt.Elements(Settings.XmlnsOvalDef + "reference");
+            var refEls = metaElmt.Elements(Settings.XmlnsOvalDef + Settings.Reference);
             invItem.References = refEls
                 .Select(p => new InventoryItemReference
                 {
-                    Id = p.Attribute("ref_id")?.Value,
-                    Source = p.Attribute("source")?.Value
+                    Id = p.Attribute(Settings.RefId)?.Value,
+                    Source = p.Attribute(Settings.Source)?.Value
                 })
                 .ToList();
 
@@ -228,33 +228,33 @@ namespace ScanOVAL.Model
         {
             var auditItem = new AuditItem();
 
-            if (element.Attribute("id") is { } id)
+            if (element.Attribute(Settings.Id) is { } id)
             {
                 auditItem.Id = id.Value;
             }
             else
             {
-                Logger.Warn($"Required attribute {"id"} is missing. Raw: {element}");
+                Logger.Warn($"Required attribute {Settings.Id} is missing. Raw: {element}");
                 return null;
             }
 
-            if (element.Attribute("version") is { } version)
+            if (element.Attribute(Settings.Version) is { } version)
             {
                 auditItem.Version = int.Parse(version.Value);
             }
 
-            if (element.Element(Settings.XmlnsOvalDef + "metadata") is not { } metaElmt)
+            if (element.Element(Settings.XmlnsOvalDef + Settings.Metadata) is not { } metaElmt)
             {
-                Logger.Warn($"Required element {"metadata"} is missing into \"{auditItem.Id}\".");
+                Logger.Warn($"Required element {Settings.Metadata} is missing into \"{auditItem.Id}\".");
                 return null;
             }
 
-            var rawReferences = metaElmt.Elements(Settings.XmlnsOvalDef + "reference").ToList();
+            var rawReferences = metaElmt.Elements(Settings.XmlnsOvalDef + Settings.Reference).ToList();
             var refs = rawReferences.Select(p => new AuditReference
             {
-                Source = p.Attribute("source")?.Value,
-                RefId = p.Attribute("ref_id")?.Value,
-                Reference = p.Attribute("ref_url")?.Value
+                Source = p.Attribute(Settings.Source)?.Value,
+                RefId = p.Attribute(Settings.RefId)?.Value,
+                Reference = p.Attribute(Settings.RefUrl)?.Value
             }).ToList();
 
             var tmp = GetBduRefs(refs);
@@ -262,27 +262,27 @@ namespace ScanOVAL.Model
             auditItem.BduIds = tmp.Item1;
             auditItem.References = tmp.Item2;
 
-            if (metaElmt.Element(Settings.XmlnsOvalDef + "title") is { } titleElmt)
+            if (metaElmt.Element(Settings.XmlnsOvalDef + Settings.Title) is { } titleElmt)
                 auditItem.Title = titleElmt.Value;
 
             auditItem.SeverityLevel = SeverityLevel.NotAvailable;
-            if (metaElmt.Element(Settings.XmlnsOvalDef + "bdu") is { } bduElmt)
+            if (metaElmt.Element(Settings.XmlnsOvalDef + Settings.Bdu) is { } bduElmt)
             {
-                if (bduElmt.Element(Settings.XmlnsOvalDef + "severity") is { } sevElmt)
+                if (bduElmt.Element(Settings.XmlnsOvalDef + Settings.Severity) is { } sevElmt)
                     auditItem.SeverityLevel = sevElmt.Value.SeverityLevelFromString();
 
-                if (bduElmt.Element(Settings.XmlnsOvalDef + "remediation") is { } remElmt)
+                if (bduElmt.Element(Settings.XmlnsOvalDef + Settings.Remediation) is { } remElmt)
                     auditItem.Remediation = remElmt.Value;
 
-                var cvssvlEls = bduElmt.Elements(Settings.XmlnsOvalDef + "cvssv20");
+                var cvssvlEls = bduElmt.Elements(Settings.XmlnsOvalDef + Settings.Cvssv20);
                 auditItem.CvssvList = cvssvlEls.Select(p => p.Value).ToList();
             }
 
-            if (metaElmt.Element(Settings.XmlnsOvalDef + "description") is { } description)
+            if (metaElmt.Element(Settings.XmlnsOvalDef + Settings.Description) is { } description)
                 auditItem.Description = description.Value;
 
-            if (metaElmt.Element(Settings.XmlnsOvalDef + "ovaldb") is { } ovaldb &&
-                ovaldb.Attribute("cpeb") is { } cpeBehavior)
+            if (metaElmt.Element(Settings.XmlnsOvalDef + Settings.Ovaldb) is { } ovaldb &&
+                ovaldb.Attribute(Settings.Cpeb) is { } cpeBehavior)
             {
                 auditItem.CPEBehavior = (CPEDelBehavior)int.Parse(cpeBehavior.Value);
             }
@@ -291,12 +291,12 @@ namespace ScanOVAL.Model
                 auditItem.CPEBehavior = CPEDelBehavior.NONE;
             }
 
-            if (element.Element(Settings.XmlnsOvalDef + "criteria") is { } criteriaElmt)
+            if (element.Element(Settings.XmlnsOvalDef + Settings.Criteria) is { } criteriaElmt)
             {
                 var defElements = criteriaElmt
-                    .Descendants(Settings.XmlnsOvalDef + "extend_definition")
-                    .Where(p => p.Attribute("definition_ref") != null)
-                    .Select(p => p.Attribute("definition_ref")?.Value)
+                    .Descendants(Settings.XmlnsOvalDef + Settings.ExtendDefinition)
+                    .Where(p => p.Attribute(Settings.DefinitionRef) != null)
+                    .Select(p => p.Attribute(Settings.DefinitionRef)?.Value)
                     .ToList();
 
                 auditItem.InventoryItems = inventoryItems?.Where(p =>

@@ -167,7 +167,7 @@ namespace ScanOVAL.Model
                         if (newXItem.Element("display_name") != null && newXItem.Element("current_state") != null)
                         {
                             singleItem = string.Format("{0}: {1} ({2})",
-                                    "Service",
+                                    Settings.Service,
                                 newXItem.Element("display_name").Value, newXItem.Element("current_state").Value);
                         }
                         else
@@ -176,7 +176,7 @@ namespace ScanOVAL.Model
                         }
                         break;
                     case "family_item":
-                        singleItem = newXItem.Element("family") != null ? string.Format("{0}: {1}", "Family", newXItem.Element("family").Value) : XToStringSequence(newXItem);
+                        singleItem = newXItem.Element("family") != null ? string.Format("{0}: {1}", Settings.Family, newXItem.Element("family").Value) : XToStringSequence(newXItem);
                         break;
                     case "dpkginfo_item":
                     case "rpminfo_item":
@@ -238,18 +238,18 @@ namespace ScanOVAL.Model
 
             var result = new Dictionary<string, Tuple<List<string>, HashSet<XElement>>>();
 
-            var defsXElements = xOvalResults.Element(Settings.XmlnsResults + "results")
-                                            .Element(Settings.XmlnsResults + "system")
-                                            .Element(Settings.XmlnsResults + "definitions")
+            var defsXElements = xOvalResults.Element(Settings.XmlnsResults + Settings.Results)
+                                            .Element(Settings.XmlnsResults + Settings.System)
+                                            .Element(Settings.XmlnsResults + Settings.Definitions)
                                             .Elements()
-                                            .Where(d => d.Attribute("class").Value.Equals("vulnerability", StringComparison.InvariantCultureIgnoreCase)
-                                                     && d.Attribute("result").Value.Equals("true", StringComparison.InvariantCultureIgnoreCase))
+                                            .Where(d => d.Attribute(Settings.ClassStr).Value.Equals(Settings.Vulnerability, StringComparison.InvariantCultureIgnoreCase)
+                                                     && d.Attribute(Settings.Result).Value.Equals(Settings.TrueStr, StringComparison.InvariantCultureIgnoreCase))
                                             .ToList();
             foreach (var def in defsXElements)
             {
                 // Always empty here, so GetItems keeps items of every type.
                 string mainItemType = string.Empty;
-                var criteria = def.Element(Settings.XmlnsResults + "criteria");
+                var criteria = def.Element(Settings.XmlnsResults + Settings.Criteria);
                 Tuple<List<string>, HashSet<XElement>> itemSets = GetItems(criteria, xOvalResults, mainItemType);
                 var criterions = FindCriterionFromDef(criteria);
 
@@ -262,17 +262,17 @@ namespace ScanOVAL.Model
                     {
                         // First throws when an extended id is absent from the results, which sends
                         // the whole interpretation to the constructor's catch.
-                        var newDef = xOvalResults.Element(Settings.XmlnsResults + "results")
-                                         .Element(Settings.XmlnsResults + "system")
-                                         .Element(Settings.XmlnsResults + "definitions")
-                                         .Elements().First(d => d.Attribute("definition_id").Value.Equals(extendId));
-                        foreach (var itemSet in GetItems(newDef.Element(Settings.XmlnsResults + "criteria"), xOvalResults, mainItemType).Item2)
+                        var newDef = xOvalResults.Element(Settings.XmlnsResults + Settings.Results)
+                                         .Element(Settings.XmlnsResults + Settings.System)
+                                         .Element(Settings.XmlnsResults + Settings.Definitions)
+                                         .Elements().First(d => d.Attribute(Settings.DefinitionId).Value.Equals(extendId));
+                        foreach (var itemSet in GetItems(newDef.Element(Settings.XmlnsResults + Settings.Criteria), xOvalResults, mainItemType).Item2)
                         {
                             itemSets.Item2.Add(itemSet);
                         }
                     }
                 }
-                result.Add(def.Attribute("definition_id").Value, itemSets);
+                result.Add(def.Attribute(Settings.DefinitionId).Value, itemSets);
             }               
             return result;
         }
@@ -283,11 +283,11 @@ namespace ScanOVAL.Model
         private List<XElement> FindCriterionFromDef(XElement criteria)
         {
             var probablyResult = new List<XElement>();
-            foreach (var newCriterion in criteria.Elements(Settings.XmlnsResults + "criterion"))
+            foreach (var newCriterion in criteria.Elements(Settings.XmlnsResults + Settings.Criterion))
             {
                 probablyResult.Add(newCriterion);
             }
-            foreach (var newCriteria in criteria.Elements(Settings.XmlnsResults + "criteria"))
+            foreach (var newCriteria in criteria.Elements(Settings.XmlnsResults + Settings.Criteria))
             {
                 probablyResult.AddRange(FindCriterionFromDef(newCriteria));
             }
@@ -305,28 +305,28 @@ namespace ScanOVAL.Model
             var extendIds = new List<string>();
             foreach (var res in ParseCriteria(criteria))
             {
-                if (!res.Key.Contains("def"))
+                if (!res.Key.Contains(Settings.Def))
                 {
                     string value = res.Value;
-                    var itemIds = xOvalResults.Element(Settings.XmlnsResults + "results")
-                                                  .Element(Settings.XmlnsResults + "system")
-                                                  .Element(Settings.XmlnsResults + "tests")
-                                                  .Elements().First(t => t.Attribute("test_id").Value == res.Key).Elements(Settings.XmlnsResults + "tested_item")
-                                                        .Where(ti => ti.Attribute("result").Value == value)
-                                                        .Select(ti => ti.Attribute("item_id").Value);
+                    var itemIds = xOvalResults.Element(Settings.XmlnsResults + Settings.Results)
+                                                  .Element(Settings.XmlnsResults + Settings.System)
+                                                  .Element(Settings.XmlnsResults + Settings.Tests)
+                                                  .Elements().First(t => t.Attribute(Settings.TestId).Value == res.Key).Elements(Settings.XmlnsResults + Settings.TestedItem)
+                                                        .Where(ti => ti.Attribute(Settings.Result).Value == value)
+                                                        .Select(ti => ti.Attribute(Settings.ItemId).Value);
 
                     foreach (var itemId in itemIds)
                     {
-                        var item = xOvalResults.Element(Settings.XmlnsResults + "results")
-                                                  .Element(Settings.XmlnsResults + "system")
-                                                  .Element(Settings.OvalSc + "oval_system_characteristics")
-                                                  .Element(Settings.OvalSc + "system_data")
-                                                  .Elements().First(el => el.Attribute("id").Value.Equals(itemId));
+                        var item = xOvalResults.Element(Settings.XmlnsResults + Settings.Results)
+                                                  .Element(Settings.XmlnsResults + Settings.System)
+                                                  .Element(Settings.OvalSc + Settings.OvalSystemCharacteristics)
+                                                  .Element(Settings.OvalSc + Settings.SystemData)
+                                                  .Elements().First(el => el.Attribute(Settings.Id).Value.Equals(itemId));
                         // With a type given, only items whose local name is that type plus "_item"
                         // are kept.
                         if (!string.IsNullOrEmpty(mainItemType))
                         {
-                            if (item.Name.LocalName == mainItemType + "_item")
+                            if (item.Name.LocalName == mainItemType + Settings.Item)
                                 itemSets.Add(item);
                         }
                         else
@@ -353,18 +353,18 @@ namespace ScanOVAL.Model
         {
             var retDictionary = new Dictionary<string, string>();
 
-            var negate = criteria.Attribute("negate") != null && criteria.Attribute("negate").Value == "true";
-            var tmp = bool.Parse(criteria.Attribute("result").Value);
+            var negate = criteria.Attribute(Settings.Negate) != null && criteria.Attribute(Settings.Negate).Value == Settings.TrueStr;
+            var tmp = bool.Parse(criteria.Attribute(Settings.Result).Value);
             var logicResult = negate ? !tmp : tmp;
             // bool.ToString gives "True"/"False"; lowercasing matches the "true"/"false" attribute
             // text.
             var criteriaValue = logicResult.ToString().ToLower();
 
-            foreach (var criterion in criteria.Elements(Settings.XmlnsResults + "criterion").Where(el => el.Attribute("result").Value == criteriaValue))
+            foreach (var criterion in criteria.Elements(Settings.XmlnsResults + Settings.Criterion).Where(el => el.Attribute(Settings.Result).Value == criteriaValue))
             {
-                var id = criterion.Attribute("test_ref").Value;
-                var negateCriterion = criterion.Attribute("negate") != null && criterion.Attribute("negate").Value == "true";
-                var currentResult = bool.Parse(criterion.Attribute("result").Value);
+                var id = criterion.Attribute(Settings.TestRef).Value;
+                var negateCriterion = criterion.Attribute(Settings.Negate) != null && criterion.Attribute(Settings.Negate).Value == Settings.TrueStr;
+                var currentResult = bool.Parse(criterion.Attribute(Settings.Result).Value);
                 logicResult = negateCriterion ? !currentResult : currentResult;
                 var value = logicResult.ToString().ToLower();
                 // The first occurrence of an id wins; later duplicates, including ones from nested
@@ -375,11 +375,11 @@ namespace ScanOVAL.Model
                 }
             }
 
-            foreach (var definitionExtend in criteria.Elements(Settings.XmlnsResults + "extend_definition").Where(el => el.Attribute("result").Value == criteriaValue))
+            foreach (var definitionExtend in criteria.Elements(Settings.XmlnsResults + Settings.ExtendDefinition).Where(el => el.Attribute(Settings.Result).Value == criteriaValue))
             {
-                var id = definitionExtend.Attribute("definition_ref").Value;
-                var negateCriterion = definitionExtend.Attribute("negate") != null && definitionExtend.Attribute("negate").Value == "true";
-                var currentResult = bool.Parse(definitionExtend.Attribute("result").Value);
+                var id = definitionExtend.Attribute(Settings.DefinitionRef).Value;
+                var negateCriterion = definitionExtend.Attribute(Settings.Negate) != null && definitionExtend.Attribute(Settings.Negate).Value == Settings.TrueStr;
+                var currentResult = bool.Parse(definitionExtend.Attribute(Settings.Result).Value);
                 logicResult = negateCriterion ? !currentResult : currentResult;
                 var value = logicResult.ToString().ToLower();
 
@@ -395,7 +395,7 @@ namespace ScanOVAL.Model
 
             // Nested blocks are included only when their raw result matches, and each is then
             // filtered against its own effective result.
-            foreach (var subCriteria in criteria.Elements(Settings.XmlnsResults + "criteria").Where(el => el.Attribute("result").Value == criteriaValue))
+            foreach (var subCriteria in criteria.Elements(Settings.XmlnsResults + Settings.Criteria).Where(el => el.Attribute(Settings.Result).Value == criteriaValue))
             {
                 foreach (var item in ParseCriteria(subCriteria))
                 {
