@@ -67,16 +67,16 @@ namespace ScanOVAL.Framework
         {
             // Non-audit items and items with no products both fall into the empty group, so they
             // are shown together.
-            AuditItem custItem = item as AuditItem;
-            if (custItem == null)
+            AuditItem auditItem = item as AuditItem;
+            if (auditItem == null)
                 return _emptyGroupName;
                 
-            if (custItem.Products.IsNullOrEmpty())
+            if (auditItem.Products.IsNullOrEmpty())
                 return _emptyGroupName;
 
             // Returns the product collection itself, not one name; when the result is a
             // collection, the view places the item in a group for each element.
-            return custItem.Products;
+            return auditItem.Products;
         }
 
 

@@ -51,7 +51,7 @@ namespace ScanOVAL.Model
         {
             results = new List<AuditItem>();
 
-            List<XElement> dd;
+            List<XElement> definitionElements;
             XDocument doc;
             XmlDocument xml;
 
@@ -80,18 +80,18 @@ namespace ScanOVAL.Model
                 return false;
             }
 
-            dd = doc.Root?.Element(Settings.XmlnsOvalDef + Settings.Definitions)?.Elements(Settings.XmlnsOvalDef + Settings.Definition)
+            definitionElements = doc.Root?.Element(Settings.XmlnsOvalDef + Settings.Definitions)?.Elements(Settings.XmlnsOvalDef + Settings.Definition)
                 .Where(p => p.Attribute(Settings.ClassStr) is not null)
                 .ToList();
 
-            if (dd is null || !dd.Any())
+            if (definitionElements is null || !definitionElements.Any())
             {
                 Logger.Error(Resources.Resource.Logger_NoDefinitionsInFile, ovalFilePath);
                 failMessage = Resources.Resource.NoDefinitionsInFile;
                 return false;
             }
 
-            if (dd.Any(x => x.Element(Settings.XmlnsOvalDef + Settings.Metadata) is { } metaElmt && metaElmt.Elements(Settings.XmlnsOvalDef + Settings.Affected)
+            if (definitionElements.Any(x => x.Element(Settings.XmlnsOvalDef + Settings.Metadata) is { } metaElmt && metaElmt.Elements(Settings.XmlnsOvalDef + Settings.Affected)
                 .Any(affectedElmt =>
                 {
                     var a = affectedElmt.Attribute(Settings.AffectedFamily);
@@ -103,7 +103,7 @@ namespace ScanOVAL.Model
                 return false;
             }
 
-            var invEls = dd
+            var invEls = definitionElements
                 .Where(p => p.Attribute(Settings.ClassStr) is { } a && a.Value.Equals(Settings.Inventory, StringComparison.InvariantCultureIgnoreCase))
                 .ToList();
 
@@ -112,7 +112,7 @@ namespace ScanOVAL.Model
                 .Where(p => p != null)
                 .ToList();
 
-            var defEls = dd
+            var defEls = definitionElements
                 .Where(p => p.Attribute(Settings.ClassStr) is { } a && a.Value.Equals(Settings.Vulnerability, StringComparison.InvariantCultureIgnoreCase))
                 .ToList();
 
@@ -257,10 +257,10 @@ namespace ScanOVAL.Model
                 Reference = p.Attribute(Settings.RefUrl)?.Value
             }).ToList();
 
-            var tmp = GetBduRefs(refs);
+            var bduAndOtherRefs = GetBduRefs(refs);
 
-            auditItem.BduIds = tmp.Item1;
-            auditItem.References = tmp.Item2;
+            auditItem.BduIds = bduAndOtherRefs.Item1;
+            auditItem.References = bduAndOtherRefs.Item2;
 
             if (metaElmt.Element(Settings.XmlnsOvalDef + Settings.Title) is { } titleElmt)
                 auditItem.Title = titleElmt.Value;

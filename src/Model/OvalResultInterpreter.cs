@@ -282,16 +282,16 @@ namespace ScanOVAL.Model
         /// </summary>
         private List<XElement> FindCriterionFromDef(XElement criteria)
         {
-            var probablyResult = new List<XElement>();
+            var criterionElements = new List<XElement>();
             foreach (var newCriterion in criteria.Elements(Settings.XmlnsResults + Settings.Criterion))
             {
-                probablyResult.Add(newCriterion);
+                criterionElements.Add(newCriterion);
             }
             foreach (var newCriteria in criteria.Elements(Settings.XmlnsResults + Settings.Criteria))
             {
-                probablyResult.AddRange(FindCriterionFromDef(newCriteria));
+                criterionElements.AddRange(FindCriterionFromDef(newCriteria));
             }
-            return probablyResult;
+            return criterionElements;
         }
 
         /// <summary>
@@ -354,8 +354,8 @@ namespace ScanOVAL.Model
             var retDictionary = new Dictionary<string, string>();
 
             var negate = criteria.Attribute(Settings.Negate) != null && criteria.Attribute(Settings.Negate).Value == Settings.TrueStr;
-            var tmp = bool.Parse(criteria.Attribute(Settings.Result).Value);
-            var logicResult = negate ? !tmp : tmp;
+            var rawResult = bool.Parse(criteria.Attribute(Settings.Result).Value);
+            var logicResult = negate ? !rawResult : rawResult;
             // bool.ToString gives "True"/"False"; lowercasing matches the "true"/"false" attribute
             // text.
             var criteriaValue = logicResult.ToString().ToLower();

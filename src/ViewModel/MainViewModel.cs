@@ -332,11 +332,11 @@ namespace ScanOVAL.ViewModel
                 sw.Stop();
                 // Only whole milliseconds are kept. For example, 1534 ms is logged as
                 // 00:00:01.5340000.
-                TimeSpan t2 = TimeSpan.FromMilliseconds(sw.ElapsedMilliseconds);
+                TimeSpan elapsed = TimeSpan.FromMilliseconds(sw.ElapsedMilliseconds);
 
                 if (t.Status == TaskStatus.RanToCompletion)
                 {
-                    Logger.Info(Resource.Logger_OVALDefLoaded, string.Join(", ", OvalFiles.Select(of => "\"" + of.Path + "\"")), t2);
+                    Logger.Info(Resource.Logger_OVALDefLoaded, string.Join(", ", OvalFiles.Select(of => "\"" + of.Path + "\"")), elapsed);
 
                     // Files that failed to parse do not fault the task. They are only listed
                     // together after loading ends, in the form "name: "reason"".
@@ -912,8 +912,8 @@ namespace ScanOVAL.ViewModel
                 trTbody = trTbody.Replace("{RowEvenClass}", isEven ? "even" : "");
                 string bduIds = BuildReferences("{0}", "<br/>", targetAudits[i].BduIds);
                 trTbody = trTbody.Replace("{RowBduId}", bduIds);
-                var sl = targetAudits[i].SeverityLevel.GetColorForSeverity();
-                trTbody = trTbody.Replace("{RowRiskColor}", sl.HexConverter());
+                var riskColor = targetAudits[i].SeverityLevel.GetColorForSeverity();
+                trTbody = trTbody.Replace("{RowRiskColor}", riskColor.HexConverter());
                 trTbody = trTbody.Replace("{RowRisk}", targetAudits[i].SeverityLevel.SeverityLevelConvertToString());
                 trTbody = trTbody.Replace("{RowDescr}", WebUtility.HtmlEncode(targetAudits[i].Description));
                 trTbody = trTbody.Replace("{VulRiskTextColor}", targetAudits[i].SeverityLevel == SeverityLevel.NotAvailable ? "" : "riskTextColor");
@@ -1157,7 +1157,7 @@ namespace ScanOVAL.ViewModel
                     var interpret = new OvalResultInterpreter(ovalResultsDocument.SchemaDocument);
                     // The extra files are written before results are copied into the items, so an
                     // error while saving leaves this file's items unchanged.
-                    GenerateInnerReports(@de, outputDir, prefix, ovalResultsDocument, ScanResult.AssessmentGuid);
+                    GenerateInnerReports(de, outputDir, prefix, ovalResultsDocument, ScanResult.AssessmentGuid);
                     
                     foreach (var keyValuePair in dictionary)
                     {
