@@ -22,7 +22,7 @@ namespace ScanOVAL.Model
             IsSuccessParsed = true;
             // The fields are not escaped, so a DefId containing ';' produces more than 3 fields
             // and the line is rejected.
-            string[] strLineElements = strLine.Split(Settings.CSVDelimter.ToCharArray());
+            string[] strLineElements = strLine.Split(Settings.CSVDelimiter.ToCharArray());
 
             try
             {
@@ -87,7 +87,7 @@ namespace ScanOVAL.Model
         /// </summary>
         public override string ToString()
         {
-            return string.Join(Settings.CSVDelimter, DefId, Version, ScanResult.ToString());
+            return string.Join(Settings.CSVDelimiter, DefId, Version, ScanResult.ToString());
         }
 
         private readonly static Logger Logger = LogManager.GetCurrentClassLogger();

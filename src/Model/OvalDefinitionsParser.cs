@@ -117,7 +117,7 @@ namespace ScanOVAL.Model
                 .ToList();
 
             results = defEls
-                .Select(p => GetAudiItemFromXElement(p, invItems))
+                .Select(p => GetAuditItemFromXElement(p, invItems))
                 .Where(p => p != null)
                 .ToList();
 
@@ -224,7 +224,7 @@ namespace ScanOVAL.Model
             return invItem;
         }
 
-        private static AuditItem GetAudiItemFromXElement(XElement element, List<InventoryItem> inventoryItems)
+        private static AuditItem GetAuditItemFromXElement(XElement element, List<InventoryItem> inventoryItems)
         {
             var auditItem = new AuditItem();
 

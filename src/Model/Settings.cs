@@ -34,7 +34,7 @@ namespace ScanOVAL.Model
 
         public const string FSTEC = "FSTEC";
 
-        public const string CSVDelimter = ";";
+        public const string CSVDelimiter = ";";
 
         public const string Vulnerability = "vulnerability";
         public const string Inventory = "inventory";

@@ -68,7 +68,7 @@ namespace ScanOVAL.ViewModel
         /// "{0}" only RefId is used, so each reference contributes its encoded id, and the ids are
         /// joined by the delimiter.
         /// </summary>
-        private static readonly Func<string, string, List<AuditReference>, string> BuildReferences = (pattern, delimeter, refs) => string.Join(delimeter, refs.Select(p => string.Format(pattern, WebUtility.HtmlEncode(p.RefId), WebUtility.HtmlEncode(p.Reference), WebUtility.HtmlEncode(p.Source))));
+        private static readonly Func<string, string, List<AuditReference>, string> BuildReferences = (pattern, delimiter, refs) => string.Join(delimiter, refs.Select(p => string.Format(pattern, WebUtility.HtmlEncode(p.RefId), WebUtility.HtmlEncode(p.Reference), WebUtility.HtmlEncode(p.Source))));
         #endregion
 
 
@@ -962,7 +962,7 @@ namespace ScanOVAL.ViewModel
         private void StopPerformAudits()
         {
             // Only signals the token of the current run. The running task sees it between files,
-            // and the evaluator sees it through the registration in EvaluteOvalFile.
+            // and the evaluator sees it through the registration in EvaluateOvalFile.
             _cancellationToken.Cancel();
         }
 
@@ -1070,7 +1070,7 @@ namespace ScanOVAL.ViewModel
 
                     // -1 tells the evaluator step that there is a single file, so output names
                     // carry no number.
-                    EvaluteOvalFile(ovalFile, outputDir, OvalFiles.Count <= 1 ? -1 : (index + 1));
+                    EvaluateOvalFile(ovalFile, outputDir, OvalFiles.Count <= 1 ? -1 : (index + 1));
                 }
 
                 ScanResult.StopScanDate = DateTime.Now;
@@ -1130,7 +1130,7 @@ namespace ScanOVAL.ViewModel
         /// Проведение аудита
         /// </summary>
         /// <param name="index">Индекс запускаемого файла. -1 - если он единственный.</param>
-        private void EvaluteOvalFile(OvalFileItem ovalFile, string outputDir, int index)
+        private void EvaluateOvalFile(OvalFileItem ovalFile, string outputDir, int index)
         {
             var ns = new Scap.Bridge.Oval.Schema.Ns(_settings.XsdFolderPath);
             var de = new DefinitionEvaluator(ns);

@@ -19,17 +19,17 @@ namespace ScanOVAL.ViewModel
         /// </summary>
         private void ChangeSaveState<T>(Expression<Func<Settings, T>> property, T value)
         {
-            if (_clonnedSettings == null)
+            if (_clonedSettings == null)
                 return;
 
-            if (!ReferenceEquals(_editedBaseline, _clonnedSettings))
+            if (!ReferenceEquals(_editedBaseline, _clonedSettings))
             {
-                _editedBaseline = _clonnedSettings;
-                _editedSettings = _clonnedSettings.Clone();
+                _editedBaseline = _clonedSettings;
+                _editedSettings = _clonedSettings.Clone();
             }
 
             ((PropertyInfo)((MemberExpression)property.Body).Member).SetValue(_editedSettings, value);
-            SettingsIsChanged = !_editedSettings.Equals(_clonnedSettings);
+            SettingsIsChanged = !_editedSettings.Equals(_clonedSettings);
         }
     }
 }

@@ -13,7 +13,7 @@ namespace ScanOVAL.ViewModel
     public partial class SettingsWindowViewModel : ViewModelBase
     {
         private readonly Settings _settings;
-        private Settings _clonnedSettings;
+        private Settings _clonedSettings;
 
         private bool _settingsIsChanged;
         private string _dataFolderPath;
@@ -45,7 +45,7 @@ namespace ScanOVAL.ViewModel
             : this()
         {
             _settings = settings;
-            _clonnedSettings = settings.Clone();
+            _clonedSettings = settings.Clone();
 
             IsGenerateHtml = settings.IsGenerateHtml;
             IsSaveFileSystemSpec = settings.IsSaveFileSystemSpec;
@@ -212,7 +212,7 @@ namespace ScanOVAL.ViewModel
             SettingsIsChanged = false;
             // Re-cloning makes the just-saved values the new baseline, so later edits are compared
             // with what is on disk.
-            _clonnedSettings = _settings.Clone();
+            _clonedSettings = _settings.Clone();
 
 #pragma warning disable 618
             Logger.Info(Resource.Logger_UserSaveNewSettings, IsGenerateHtml, IsSaveFileSystemSpec, IsSaveResultFile, IsCheckXsd);

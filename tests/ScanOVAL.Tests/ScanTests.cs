@@ -15,7 +15,7 @@ namespace ScanOVAL.Tests
     public class ScanTests
     {
         /// <summary>
-        /// The calls MainViewModel.EvaluteOvalFile makes for one loaded file.
+        /// The calls MainViewModel.EvaluateOvalFile makes for one loaded file.
         /// </summary>
         [Fact]
         public void ScanFindsThePresentFileOnly()
