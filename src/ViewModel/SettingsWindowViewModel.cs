@@ -59,9 +59,7 @@ namespace ScanOVAL.ViewModel
             // Cleared after copying because each setter above may have called ChangeSaveState
             // while filling in values.
             SettingsIsChanged = false;
-#pragma warning disable 618
             Logger.Info(Resource.Logger_UserOpenSettingsWindow);
-#pragma warning restore 618
         }
 
         #region Properties
@@ -214,9 +212,7 @@ namespace ScanOVAL.ViewModel
             // with what is on disk.
             _clonedSettings = _settings.Clone();
 
-#pragma warning disable 618
             Logger.Info(Resource.Logger_UserSaveNewSettings, IsGenerateHtml, IsSaveFileSystemSpec, IsSaveResultFile, IsCheckXsd);
-#pragma warning restore 618
             // The window parameter may be null, in which case the settings are saved but nothing
             // is closed.
             window?.Close();
