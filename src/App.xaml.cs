@@ -128,10 +128,10 @@ namespace ScanOVAL
             }
             Logger.Info(ScanOVAL.Resources.Resource.Logger_ProgramStarted, AppVersion,
                 Scap.Bridge.About.Instance.ProductFullVersion);
-            MainWindow Window = new MainWindow();
+            MainWindow mainWindow = new MainWindow();
 
 
-            Window.Show();
+            mainWindow.Show();
         }
 
         /// <summary>
@@ -158,13 +158,13 @@ namespace ScanOVAL
             // The dialog is created before the null check, so when its DataContext is not an
             // IssueViewModel the exception is neither logged nor handled and WPF's default
             // handling applies.
-            var IssueView = new IssueView { Owner = Current.MainWindow };
-            var IssueModel = IssueView.DataContext as IssueViewModel;
-            if (IssueModel != null)
+            var issueView = new IssueView { Owner = Current.MainWindow };
+            var issueModel = issueView.DataContext as IssueViewModel;
+            if (issueModel != null)
             {
                 Logger.Fatal(e.Exception);
-                IssueModel.SetUnexpectedEx(e.Exception);
-                IssueView.ShowDialog();
+                issueModel.SetUnexpectedEx(e.Exception);
+                issueView.ShowDialog();
                 // Exit code 1 marks an abnormal end after the user closes the issue dialog.
                 Environment.Exit(1);
             }
